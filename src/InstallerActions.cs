@@ -90,14 +90,11 @@ namespace installer_library
             string desktopShortcutPath;
             desktopShortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory).Trim() + @"\" + Context.Parameters["ProductName"] + @".lnk";
 
-            // Remove from startup registry for all-users installs
-            if (Context.Parameters["ALLUSERS"] == "1")
-            {
-                RegistryKey remove = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                // Passing false means a missing value does not throw.
-                remove.DeleteValue(Context.Parameters["ProductName"], false);
-                remove.Close();
-            }
+            // Remove from startup registry: install writes the value with STARTUP=1 whatever ALLUSERS is
+            RegistryKey remove = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+            // Passing false means a missing value does not throw.
+            remove.DeleteValue(Context.Parameters["ProductName"], false);
+            remove.Close();
 
             // Determine Start Menu folder holding the shortcut
             string startMenuFolder;

@@ -107,6 +107,7 @@ namespace installer_library.Tests
             Run(uninstall);
 
             Assert.Empty(Rules());
+            Assert.Null(RunValue("Un\"install"));
             Assert.False(File.Exists(DesktopShortcut("Un\"install")));
             Assert.False(Directory.Exists(startMenu));
             Assert.False(Directory.Exists(appData));
