@@ -124,14 +124,14 @@ namespace installer_library.Tests
         public void AllUsersShortcutGoesToCommonStartMenu()
         {
             // The all-users folder is shared by every run, so the name is this test's own.
-            string name = "/ProductName=Everyone " + Path.GetFileName(home);
+            string name = "Everyone " + Path.GetFileName(home);
             string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            Run(name, "/ALLUSERS=1");
-            string startMenu = StartMenuFolder(Path.GetDirectoryName(common), name.Substring(13));
+            Run("/ProductName=" + name, "/ALLUSERS=1");
+            string startMenu = StartMenuFolder(Path.GetDirectoryName(common), name);
             Assert.StartsWith(common, startMenu);
-            Assert.Null(StartMenuFolder(home, name.Substring(13)));
+            Assert.Null(StartMenuFolder(home, name));
 
-            Run("/u", name, "/ALLUSERS=1");
+            Run("/u", "/ProductName=" + name, "/ALLUSERS=1");
 
             Assert.False(Directory.Exists(startMenu));
         }
