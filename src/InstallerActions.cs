@@ -123,7 +123,7 @@ namespace installer_library
             }
             // The folder is deleted only when empty, so other entries in the shared Selsatia
             // folder survive. A non-recursive Directory.Delete would throw on a non-empty folder.
-            if (!Directory.EnumerateFileSystemEntries(startMenuFolder).Any())
+            if (Directory.Exists(startMenuFolder) && !Directory.EnumerateFileSystemEntries(startMenuFolder).Any())
             {
                 Directory.Delete(startMenuFolder);
             }

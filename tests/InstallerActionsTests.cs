@@ -112,6 +112,11 @@ namespace installer_library.Tests
             Assert.False(Directory.Exists(startMenu));
             Assert.False(Directory.Exists(appData));
 
+            // With the start-menu folder already gone, uninstall still clears the application data.
+            Directory.CreateDirectory(appData);
+            Run(uninstall);
+            Assert.False(Directory.Exists(appData));
+
             // A start-menu folder that holds something else loses only the shortcut.
             Run(install);
             string other = Path.Combine(startMenu, "Other.lnk");
