@@ -87,8 +87,7 @@ namespace installer_library
             CloseFirewallForProgram(Context.Parameters["ProductName"]);
 
             // Desktop shortcut path
-            string desktopShortcutPath;
-            desktopShortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory).Trim() + @"\" + Context.Parameters["ProductName"] + @".lnk";
+            string desktopShortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory).Trim() + @"\" + Context.Parameters["ProductName"] + @".lnk";
 
             // Remove from startup registry: install writes the value with STARTUP=1 whatever ALLUSERS is
             RegistryKey remove = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
