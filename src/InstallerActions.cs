@@ -62,9 +62,9 @@ namespace installer_library
             {
                 // A value under HKLM Run starts the program at logon for every user, and writing
                 // it needs administrator rights.
-                RegistryKey add = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                add.SetValue(Context.Parameters["ProductName"], System.IO.Path.Combine(targetDir, "Selsatia Concierge.exe"));
-                add.Close();
+                RegistryKey runKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                runKey.SetValue(Context.Parameters["ProductName"], System.IO.Path.Combine(targetDir, "Selsatia Concierge.exe"));
+                runKey.Close();
             }
         }
         private void CreateShortcut(string shortcutPath, string targetPath, string workingDir)
@@ -90,10 +90,10 @@ namespace installer_library
             string desktopShortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory).Trim() + @"\" + Context.Parameters["ProductName"] + @".lnk";
 
             // Remove from startup registry: install writes the value with STARTUP=1 whatever ALLUSERS is
-            RegistryKey remove = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+            RegistryKey runKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
             // Passing false means a missing value does not throw.
-            remove.DeleteValue(Context.Parameters["ProductName"], false);
-            remove.Close();
+            runKey.DeleteValue(Context.Parameters["ProductName"], false);
+            runKey.Close();
 
             // Determine Start Menu folder holding the shortcut
             string startMenuFolder;
