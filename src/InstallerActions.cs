@@ -128,11 +128,11 @@ namespace installer_library
             }
 
             // Clean up application data
-            var localAppData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selsatia", "Selsatia Concierge");
-            if (Directory.Exists(localAppData))
+            var userAppData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selsatia", "Selsatia Concierge");
+            if (Directory.Exists(userAppData))
             {
                 // Deletes recursively, so all per-user data under this folder is lost.
-                Directory.Delete(localAppData, true);
+                Directory.Delete(userAppData, true);
             }
 
             var appData = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Selsatia", "Selsatia Concierge");
